@@ -242,8 +242,8 @@ namespace SOLNOTEC.Devices
       // Both entities mirror the socket.
       isAvailable = true;
       Received.isAvailable = true;
-      Unit.onInformation(this);
-      Unit.onInformation(Received);
+      Unit.notify(this);
+      Unit.notify(Received);
     }
 
     private void onDisconnected()
@@ -253,8 +253,8 @@ namespace SOLNOTEC.Devices
       // Both entities mirror the socket.
       isAvailable = false;
       Received.isAvailable = false;
-      Unit.onInformation(this);
-      Unit.onInformation(Received);
+      Unit.notify(this);
+      Unit.notify(Received);
     }
 
     private void onRx(byte[] received)

@@ -58,6 +58,7 @@ namespace SOLNOTEC.Devices
                 setMAC(beacon.MAC);
                 setModel(fixModel(beacon.Model));
                 setFamily(beacon.Family);
+                setFirmwareVersion(beacon.Revision);
             }
             polling.onTimedout = onPoll;
             polling.onException = bubbleException;
@@ -311,7 +312,7 @@ namespace SOLNOTEC.Devices
 
             foreach (var b in Devices)
                 if (b is GlobalCacheSerial gcs)
-                    gcs.adc(console);
+                    gcs.attach(console);
                 else
                     b.onConsole = console;
         }
@@ -507,7 +508,7 @@ namespace SOLNOTEC.Devices
             if (false == this.isOnline)
                 return;
 
-            foreach (var b in Devices.OfType<GlobalCacheSensor>().Where(sensor => false == sensor.isActive))
+            foreach (var b in Devices.OfType<GlobalCacheSensor>().Where(sensor => false == sensor.isPushed))
             {
                 // Poll the sensor
                 send(@"sensors get " + b.Module + @":" + b.Port);
@@ -629,7 +630,7 @@ namespace SOLNOTEC.Devices
             lock (this.locker)
                 isDisposing = this.disposing;
             if (isDisposing == false)
-                this.polling.Start(this.Devices.OfType<GlobalCacheSensor>().Any(sensor => sensor.Polling) ? 30 : 0);
+                this.polling.Start(this.Devices.OfType<GlobalCacheSensor>().Any(sensor => sensor.hasPolling) ? 30 : 0);
 
             try
             {
@@ -713,13 +714,13 @@ namespace SOLNOTEC.Devices
 
             // Store
             var priorState = port.isOn;
-            port.aci(state);
+            port.setState(state);
 
             if (send($@"set_state {port.Module}:{port.Port} {(state ? 1 : 0)}"))
                 this.notify(port);
             else
             {
-                port.aci(priorState);
+                port.setState(priorState);
                 this.onError?.Invoke(port.Name + @" send failed");
             }
         }

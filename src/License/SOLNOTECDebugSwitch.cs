@@ -3,7 +3,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Reflection;
 using Crestron.SimplSharp;
-using Crestron.SimplSharp.Security.Cryptography;
 using Crestron.SimplSharp.CrestronIO;
 using SOLNOTEC.Support;
 

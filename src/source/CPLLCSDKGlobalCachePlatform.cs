@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 
-using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
@@ -236,7 +235,7 @@ namespace SOLNOTEC.SDK.GlobalCache.Platform
             };
           }
           else
-          if (device.ID.EndsWith("SSH"))
+          if (device.ID.EndsWith("-RX"))
           {
             CPLLCSDKPairedEventList sl = new CPLLCSDKPairedEventList(this, device, null, null, 20, isTesting);
             sl.Settings.uiTitle = "EVENTS";

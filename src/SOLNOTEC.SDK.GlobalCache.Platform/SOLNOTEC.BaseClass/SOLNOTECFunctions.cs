@@ -32,7 +32,7 @@ namespace SOLNOTEC.Devices
     /// <summary>Runtime family selected from the beacon model prefix.</summary>
     public GlobalCacheFamily Family { get { return abl; } private set { abl = value; } }
 
-    private static readonly Regex abm = new Regex(@"(?<key>[A-Za-z]+)>(?<val>[^<]*)");
+    private static readonly Regex abm = new Regex(@"(?<key>[-A-Za-z]+)>(?<val>[^<]*)");
 
     private static readonly Regex abn = new Regex(@"(?i)(?:\b|:)[0-9a-f]{2}(?::[0-9a-f]{2}){5}\b");
 

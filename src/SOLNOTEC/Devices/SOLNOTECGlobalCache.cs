@@ -176,7 +176,7 @@ namespace SOLNOTEC.Devices
                 if (unit != null)
                 {
                     if (unit.MAC == string.Empty && mac != string.Empty)
-                        unit.setGivenMAC(mac);
+                        unit.setMAC(mac);
                     if (beacon == null || unit.Address == address || unit.isGiven) return;
                     replace = unit;
                 }
@@ -186,10 +186,10 @@ namespace SOLNOTEC.Devices
                     {
                         onConsole = onConsole,
                         onException = onException,
-                        onConnected = onAdded,
-                        onDisconnected = onRemoved,
-                        onUnitUpdated = unitUpdated,
-                        onGetMac = checkMac
+                        onAddDevice = onAdded,
+                        onError = onError,
+                        onNotify = unitUpdated,
+                        onOnline = checkMac
                     };
                     units.Add(unit);
                 }
@@ -197,7 +197,7 @@ namespace SOLNOTEC.Devices
             if (replace != null)
             {
                 onConsole?.Invoke($"Address of Global Cache {replace.ID} moved to {address}");
-                replace.connect(address);
+                replace.changeAddress(address);
             }
             else
             {
@@ -224,6 +224,33 @@ namespace SOLNOTEC.Devices
         private void serialReceived(GlobalCacheSerial serial, string data)
         {
             onSerialReceived?.Invoke(serial, data);
+        }
+
+        /// <summary>
+        /// Passes a device whose state or availability changed on to the update callback.
+        /// </summary>
+        private void unitUpdated(SOLNOTECBaseDevice device)
+        {
+            onConsole?.Invoke($"unitUpdated {device.ID}");
+            onUpdate?.Invoke(device);
+        }
+
+        /// <summary>
+        /// Called when a unit is online: a unit linked twice, at its given address and at a discovered one, keeps only the given one.
+        /// </summary>
+        private void checkMac(GlobalCacheUnit unit)
+        {
+            onConsole?.Invoke($"checkMac {unit.ID} {unit.MAC}");
+            List<GlobalCacheUnit> drop;
+            lock (locker)
+            {
+                var same = units.Where(gc => unit.MAC != string.Empty && gc.MAC == unit.MAC).ToList();
+                if (same.Count < 2 || !same.Any(gc => gc.isGiven)) return;
+                drop = same.Where(gc => !gc.isGiven).ToList();
+                units.RemoveAll(drop.Contains);
+            }
+            foreach (var gc in drop)
+                gc.Dispose();
         }
 
 

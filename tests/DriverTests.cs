@@ -126,6 +126,8 @@ namespace Tests
                 Harness.Wait(() => host.WasPrinted("sendir 1:2,"));
                 Assert.Single(host.Printed, line => line.Contains("sendir"));
                 Assert.True(host.WasPrinted(",9999,38029,1,341,170,21,64"));
+                ((GlobalCacheIR)remote.Device).Stop();
+                Harness.Wait(() => host.WasPrinted("STOPIR,1:2"));
             }
         }
 
@@ -143,6 +145,9 @@ namespace Tests
                 controller.run("press", "1");
                 Harness.Wait(() => host.WasPrinted(@"PWR ON\r") && host.Events.Count > 0);
                 Assert.Equal(new[] { "Power" }, host.Events);
+                var serial = (GlobalCacheSerial)controller.Device;
+                serial.configure(9600, "FLOW_NONE", "PARITY_NO");
+                Harness.Wait(() => serial.Settings == "9600,FLOW_NONE,PARITY_NO");
             }
         }
     }

@@ -21,7 +21,7 @@ namespace SOLNOTEC.SDK.Device
 
     protected readonly CPLLCSDKExtensionUIButtonList _list;
 
-    protected readonly SOLNOTECBaseDevice model;
+    protected SOLNOTECBaseDevice model => device;
 
     protected readonly CPLLCSDKSettings coverData;
 
@@ -37,7 +37,6 @@ namespace SOLNOTEC.SDK.Device
     /// <param name="choices">What each button's choice can be; no choice without them</param>
     public CPLLCSDKDeviceButtonList(ICPLLCOwner owner, SOLNOTECBaseDevice device, string item, int number = 10, string title = null, string[] choices = null) : base(owner, device)
     {
-      model = device;
       coverData = owner.Settings;
       this.title = title;
       this.choices = choices;

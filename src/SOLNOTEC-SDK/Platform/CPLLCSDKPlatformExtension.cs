@@ -38,9 +38,7 @@ namespace SOLNOTEC.SDK.Platform
 
     private readonly Dictionary<string, string> properties = new Dictionary<string, string>();
 
-    private readonly Dictionary<string, string> actions = new Dictionary<string, string>();
-
-    private readonly Dictionary<string, Action<string[]>> runs = new Dictionary<string, Action<string[]>>();
+    private readonly Dictionary<string, (string label, Action<string[]> run)> actions = new Dictionary<string, (string label, Action<string[]> run)>();
 
     private readonly Dictionary<string, string> events = new Dictionary<string, string>();
 
@@ -79,7 +77,7 @@ namespace SOLNOTEC.SDK.Platform
 
     public IReadOnlyDictionary<string, string> Properties { get { lock (properties) return new Dictionary<string, string>(properties); } }
 
-    public IReadOnlyDictionary<string, string> Actions { get { lock (runs) return new Dictionary<string, string>(actions); } }
+    public IReadOnlyDictionary<string, string> Actions { get { lock (actions) return actions.ToDictionary(action => action.Key, action => action.Value.label); } }
 
     public IReadOnlyDictionary<string, string> Events { get { lock (events) return new Dictionary<string, string>(events); } }
 
@@ -156,10 +154,9 @@ namespace SOLNOTEC.SDK.Platform
 
     public void addAction(string id, string label, Action<string[]> run)
     {
-      lock (runs)
+      lock (actions)
       {
-        actions[id] = label;
-        runs[id] = run;
+        actions[id] = (label, run);
       }
     }
 
@@ -168,9 +165,9 @@ namespace SOLNOTEC.SDK.Platform
       onConsole?.Invoke($"{_module}-{_name}.run : {action}");
 
       Action<string[]> run;
-      lock (runs)
+      lock (actions)
       {
-        runs.TryGetValue(action ?? string.Empty, out run);
+        run = actions.TryGetValue(action ?? string.Empty, out var entry) ? entry.run : null;
       }
       run?.Invoke(args ?? new string[0]);
       return run != null;

@@ -90,16 +90,16 @@ namespace Tests
                     debug.Start();
                     Assert.False(debug.isOn);
                     File.WriteAllText(Path.Combine(folder, "progdebug"), string.Empty);
-                    Harness.Wait(() => debug.isOn && output.ToString().Contains("GlobalCache=PLATFORM.handleDebug : True"));
+                    Harness.Wait(() => changes.Count == 1 && output.ToString().Contains("GlobalCache=PLATFORM.handleDebug : True"));
                     debug.Log("logged");
                     Assert.Contains("logged", output.ToString());
                     File.Delete(Path.Combine(folder, "progdebug"));
+                    Harness.Wait(() => changes.Count == 2 && output.ToString().Contains("GlobalCache=PLATFORM 1.0.0 app progdebug off"));
                     File.WriteAllText(Path.Combine(folder, "Tests"), string.Empty);
-                    Thread.Sleep(2500);
-                    Assert.True(debug.isOn);
+                    Harness.Wait(() => changes.Count == 3);
                     File.Delete(Path.Combine(folder, "Tests"));
-                    Harness.Wait(() => !debug.isOn && output.ToString().Contains("GlobalCache=PLATFORM 1.0.0 app progdebug off"));
-                    Assert.Equal(new[] { true, false }, changes);
+                    Harness.Wait(() => changes.Count == 4);
+                    Assert.Equal(new[] { true, false, true, false }, changes);
                 }
             }
             finally

@@ -34,11 +34,11 @@ namespace Tests
                 unit.Start();
                 var errors = new List<string>();
                 var added = new List<SOLNOTECBaseDevice>();
-                list.onError = errors.Add;
+                list.onError = error => { lock (errors) errors.Add(error); };
                 list.onAdd = device => { lock (added) added.Add(device); };
                 Assert.True(list.Link(new[] { "127.0.0.1:99999", $"127.0.0.1:{unit.Port}" }));
-                Assert.Contains("127.0.0.1:99999 has an invalid port number.", errors);
-                Harness.Wait(() => added.Count == 11 && added.All(device => device.isAvailable));
+                lock (errors) Assert.Contains("127.0.0.1:99999 has an invalid port number.", errors);
+                Harness.Wait(() => { lock (added) return added.Count == 11 && added.All(device => device.isAvailable); });
                 Assert.Single(list.Units);
 
                 // Offline: the ports go unavailable; back: they come back, none added twice
@@ -124,7 +124,7 @@ namespace Tests
                 remote.run("press", "2");
                 remote.run("press", "1");
                 Harness.Wait(() => host.WasPrinted("sendir 1:2,"));
-                Assert.Single(host.Printed, line => line.Contains("sendir"));
+                lock (host.Printed) Assert.Single(host.Printed, line => line.Contains("sendir"));
                 Assert.True(host.WasPrinted(",9999,38029,1,341,170,21,64"));
                 ((GlobalCacheIR)remote.Device).Stop();
                 Harness.Wait(() => host.WasPrinted("STOPIR,1:2"));
@@ -144,7 +144,7 @@ namespace Tests
                 host.Configure(events, "2.data", "MUTE");
                 controller.run("press", "1");
                 Harness.Wait(() => host.WasPrinted(@"PWR ON\r") && host.Events.Count > 0);
-                Assert.Equal(new[] { "Power" }, host.Events);
+                lock (host.Events) Assert.Equal(new[] { "Power" }, host.Events);
                 var serial = (GlobalCacheSerial)controller.Device;
                 serial.configure(9600, "FLOW_NONE", "PARITY_NO");
                 Harness.Wait(() => serial.Settings == "9600,FLOW_NONE,PARITY_NO");

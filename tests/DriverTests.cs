@@ -125,7 +125,7 @@ namespace Tests
                 remote.run("press", "1");
                 Harness.Wait(() => host.WasPrinted("sendir 1:2,"));
                 lock (host.Printed) Assert.Single(host.Printed, line => line.Contains("sendir"));
-                Assert.True(host.WasPrinted(",9999,38029,1,341,170,21,64"));
+                Assert.True(host.WasPrinted(",9999,38029,1,1,341,170,21,64"));
                 ((GlobalCacheIR)remote.Device).Stop();
                 Harness.Wait(() => host.WasPrinted("STOPIR,1:2"));
             }

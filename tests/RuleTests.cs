@@ -23,8 +23,8 @@ namespace Tests
         [Theory]
         [InlineData("38000,1,1,96,24", "38000,1,1,96,24")]
         [InlineData(" 0000,1,2, 38000,1,1,96,24\r\n", "38000,1,1,96,24")]
-        [InlineData(pronto, "38029,1,341,170,21,64")]
-        [InlineData("0000 006D 0001 0001 0155 00AA 0015 0040", "38029,3,341,170,21,64")]
+        [InlineData(pronto, "38029,1,1,341,170,21,64")]
+        [InlineData("0000 006D 0001 0001 0155 00AA 0015 0040", "38029,1,3,341,170,21,64")]
         public void NormalizeGivesCaptureForm(string code, string expected)
         {
             Assert.Equal(expected, GlobalCacheCode.normalize(code));
@@ -50,10 +50,10 @@ namespace Tests
         public void BeaconParseReadsTagsAndFamily()
         {
             var from = new IPEndPoint(IPAddress.Loopback, 9131);
-            var beacon = GlobalCacheBeacon.Parse("AMXB DEVICEDISCOVERY<-UUID>00:0c:1e:12:34:56<-SDKClass>Utility<-Make>iTach IP2IR<-Revision>710-1005-05<-Config-URL>PCB address is 127.0.0.1.", null);
+            var beacon = GlobalCacheBeacon.Parse("AMXB DEVICEDISCOVERY<-UUID>00:0c:1e:12:34:56<-SDKClass>Utility<-Make>GlobalCache<-Model>iTach IP2IR<-Revision>710-1005-05<-Config-URL>PCB address is 127.0.0.1.", null);
             Assert.Equal(("00:0C:1E:12:34:56", "iTach IP2IR", GlobalCacheFamily.iTach, "710-1005-05", "127.0.0.1"),
                 (beacon.MAC, beacon.Model, beacon.Family, beacon.Revision, beacon.Address));
-            Assert.Equal(GlobalCacheFamily.gc100, GlobalCacheBeacon.Parse("AMXB DEVICEDISCOVERY<-Make>GC-100-12", from).Family);
+            Assert.Equal(GlobalCacheFamily.gc100, GlobalCacheBeacon.Parse("AMXB DEVICEDISCOVERY<-Model>GC-100-12", from).Family);
             Assert.Equal(GlobalCacheFamily.flex, GlobalCacheBeacon.Parse("AMXB DEVICEDISCOVERY<-SDKClass>Flex<-Make>GC", from).Family);
             Assert.Equal(GlobalCacheFamily.globalConnect, GlobalCacheBeacon.Parse("AMXB DEVICEDISCOVERY<-Make>Global Connect", from).Family);
             Assert.Equal("127.0.0.1", GlobalCacheBeacon.Parse("AMXB DEVICEDISCOVERY<-Make>x", from).Address);

@@ -278,10 +278,10 @@ namespace SOLNOTEC.Devices
             String proper;
 
             if (b.StartsWith("Virtual-ControlCom", StringComparison.OrdinalIgnoreCase))
-                proper = "Virtual ControlCore" + b.Substring(9);
+                proper = "Virtual ControlCore" + b.Substring(18);
 
             else if (b.StartsWith("iTach,", StringComparison.OrdinalIgnoreCase))
-                proper = "iTach IP2IR" + b.Substring(5);
+                proper = "iTach IP2IR" + b.Substring(6);
 
             // as-is
             else

@@ -114,9 +114,11 @@ namespace SOLNOTEC.License
 
             otr_State(state);
 
-            // Start logging when switched on
+            // Start logging when switched on, stop it when switched off
             if (state)
                 onLogging();
+            else
+                Logger.Stop();
 
             // Tell the module of a change in state
             onChanged?.Invoke(state);

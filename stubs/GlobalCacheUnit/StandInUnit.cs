@@ -146,7 +146,7 @@ namespace GlobalCacheStandIn
         /// </summary>
         public void sendBeacon(string host, int udpPort, string mac, string model, string revision)
         {
-            string text = "AMXB DEVICEDISCOVERY<-UUID>" + mac + "<-SDKClass>Utility<-Make>" + model
+            string text = "AMXB DEVICEDISCOVERY<-UUID>" + mac + "<-SDKClass>Utility<-Make>GlobalCache<-Model>" + model
                 + "<-Revision>" + revision + "<-Config-URL>PCB address is " + address + ".";
             using (var udp = new UdpClient())
             {

@@ -85,7 +85,7 @@ namespace SOLNOTEC.SDK.Device
     {
       if (title != null)
       {
-        root.addAction("press", $"{title} (button number)", args => press(int.Parse(args[0], CultureInfo.InvariantCulture)));
+        root.addAction("press", $"{title} (button number)", args => { if (args.Length > 0 && int.TryParse(args[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out int index)) press(index); });
       }
     }
 

@@ -27,7 +27,7 @@ namespace SOLNOTEC.SDK.Device
       {
         root.addAction("on", "On", args => light.setOn(0));
         root.addAction("off", "Off", args => light.setOff(0));
-        root.addAction("level", "Level 0-100", args => light.setI(double.Parse(args[0], CultureInfo.InvariantCulture) / 100, 0));
+        root.addAction("level", "Level 0-100", args => { if (args.Length > 0 && double.TryParse(args[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double level)) light.setI(level / 100, 0); });
       }
       else if (!relay.isReadOnly)
       {

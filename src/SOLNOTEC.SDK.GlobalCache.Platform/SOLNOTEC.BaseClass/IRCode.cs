@@ -64,7 +64,7 @@ namespace SOLNOTEC.Devices
 
     /// <summary>
     /// Converts a PRONTO hex capture to the Global Cache capture form:
-    /// frequency = round(1000000 / (word1 * 0.241246)), followed by the repeat offset and
+    /// frequency = round(1000000 / (word1 * 0.241246)), followed by a repeat count of 1, the repeat offset and
     /// the burst pairs declared by the intro and repeat counts in words 2 and 3.
     /// </summary>
     private static string normalizeHex(string text)
@@ -109,7 +109,7 @@ namespace SOLNOTEC.Devices
       // The repeat section starts after the intro values; 1 when there is none.
       int intros = intro > 0 && repeat > 0 ? 1 + intro * 2 : 1;
       var payload = string.Join(",", hex.Skip(4).Take(pairs).Select(part => part.ToString(System.Globalization.CultureInfo.InvariantCulture)));
-      return string.Format("{0},{1},{2}", frequency, intros, payload);
+      return string.Format("{0},1,{1},{2}", frequency, intros, payload);
     }
   }
 }

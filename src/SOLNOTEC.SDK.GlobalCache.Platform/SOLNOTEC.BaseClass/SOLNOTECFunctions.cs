@@ -69,7 +69,7 @@ namespace SOLNOTEC.Devices
         }
       }
 
-      if (tags.TryGetValue("-Make", out raw))
+      if (tags.TryGetValue("-Model", out raw))
       {
         b.Model = raw;
       }

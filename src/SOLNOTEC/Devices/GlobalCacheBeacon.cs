@@ -9,34 +9,34 @@ namespace SOLNOTEC.Devices
   public class GlobalCacheBeacon
   {
 
-    private GlobalCacheFamily abl;
-    private string abh = string.Empty;
-    private string abi = string.Empty;
-    private string abj = string.Empty;
-    private string abk = string.Empty;
+    private GlobalCacheFamily family;
+    private string address = string.Empty;
+    private string mac = string.Empty;
+    private string model = string.Empty;
+    private string revision = string.Empty;
 
     public GlobalCacheBeacon() { }
 
     /// <summary>Device IPv4 address as reported in the beacon (falls back to the packet source address).</summary>
-    public string Address { get { return abh; } private set { abh = value; } }
+    public string Address { get { return address; } private set { address = value; } }
 
     /// <summary>MAC address, upper-case.</summary>
-    public string MAC { get { return abi; } private set { abi = value; } }
+    public string MAC { get { return mac; } private set { mac = value; } }
 
     /// <summary>Hardware model string. Selects the family.</summary>
-    public string Model { get { return abj; } private set { abj = value; } }
+    public string Model { get { return model; } private set { model = value; } }
 
     /// <summary>Firmware revision.</summary>
-    public string Revision { get { return abk; } private set { abk = value; } }
+    public string Revision { get { return revision; } private set { revision = value; } }
 
     /// <summary>Runtime family selected from the beacon model prefix.</summary>
-    public GlobalCacheFamily Family { get { return abl; } private set { abl = value; } }
+    public GlobalCacheFamily Family { get { return family; } private set { family = value; } }
 
-    private static readonly Regex abm = new Regex(@"(?<key>[-A-Za-z]+)>(?<val>[^<]*)");
+    private static readonly Regex tagPattern = new Regex(@"(?<key>[-A-Za-z]+)>(?<val>[^<]*)");
 
-    private static readonly Regex abn = new Regex(@"(?i)(?:\b|:)[0-9a-f]{2}(?::[0-9a-f]{2}){5}\b");
+    private static readonly Regex macPattern = new Regex(@"(?i)(?:\b|:)[0-9a-f]{2}(?::[0-9a-f]{2}){5}\b");
 
-    private static readonly Regex abo = new Regex(@"pcb\s+address\s*is\s*([0-9.]+)", RegexOptions.IgnoreCase);
+    private static readonly Regex addressPattern = new Regex(@"pcb\s+address\s*is\s*([0-9.]+)", RegexOptions.IgnoreCase);
 
     // ── Parsing ─────────────────────────────────────────────
 
@@ -52,65 +52,65 @@ namespace SOLNOTEC.Devices
       }
 
       var tags = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-      foreach (Match m in abm.Matches(text))
+      foreach (Match m in tagPattern.Matches(text))
       {
         tags[m.Groups["key"].Value.Trim()] = m.Groups["val"].Value.Trim();
       }
 
-      var b = new GlobalCacheBeacon();
+      var beacon = new GlobalCacheBeacon();
 
       string raw;
       if (tags.TryGetValue("-UUID", out raw))
       {
-        var m = abn.Match(raw);
+        var m = macPattern.Match(raw);
         if (m.Success)
         {
-          b.MAC = m.Value.ToUpperInvariant();
+          beacon.MAC = m.Value.ToUpperInvariant();
         }
       }
 
       if (tags.TryGetValue("-Model", out raw))
       {
-        b.Model = raw;
+        beacon.Model = raw;
       }
 
       if (tags.TryGetValue("-Revision", out raw))
       {
-        b.Revision = raw;
+        beacon.Revision = raw;
       }
 
       if (tags.TryGetValue("-Config-URL", out raw))
       {
-        var m = abo.Match(raw);
+        var m = addressPattern.Match(raw);
         IPAddress ip;
         if (m.Success && IPAddress.TryParse(m.Groups[1].Value.TrimEnd('.'), out ip))
         {
-          b.Address = ip.ToString();
+          beacon.Address = ip.ToString();
         }
       }
 
-      if (string.IsNullOrEmpty(b.Address) && from != null)
+      if (string.IsNullOrEmpty(beacon.Address) && from != null)
       {
-        b.Address = from.Address.ToString();
+        beacon.Address = from.Address.ToString();
       }
 
-      string make;
-      tags.TryGetValue("-SDKClass", out make);
-      if (b.Model.StartsWith("GC-1", StringComparison.OrdinalIgnoreCase))
+      string sdkClass;
+      tags.TryGetValue("-SDKClass", out sdkClass);
+      if (beacon.Model.StartsWith("GC-1", StringComparison.OrdinalIgnoreCase))
       {
-        b.Family = GlobalCacheFamily.gc100;
+        beacon.Family = GlobalCacheFamily.gc100;
       }
-      else if ((make ?? string.Empty).IndexOf("Flex", StringComparison.OrdinalIgnoreCase) >= 0 ||
-        b.Model.IndexOf("Flex", StringComparison.OrdinalIgnoreCase) >= 0)
+      else if ((sdkClass ?? string.Empty).IndexOf("Flex", StringComparison.OrdinalIgnoreCase) >= 0 ||
+        beacon.Model.IndexOf("Flex", StringComparison.OrdinalIgnoreCase) >= 0)
       {
-        b.Family = GlobalCacheFamily.flex;
+        beacon.Family = GlobalCacheFamily.flex;
       }
-      else if (b.Model.StartsWith("iTach", StringComparison.OrdinalIgnoreCase))
+      else if (beacon.Model.StartsWith("iTach", StringComparison.OrdinalIgnoreCase))
       {
-        b.Family = GlobalCacheFamily.iTach;
+        beacon.Family = GlobalCacheFamily.iTach;
       }
 
-      return b.Address == string.Empty ? null : b;
+      return beacon.Address == string.Empty ? null : beacon;
     }
 
     public override string ToString()

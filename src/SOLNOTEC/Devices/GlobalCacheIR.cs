@@ -13,19 +13,19 @@ namespace SOLNOTEC.Devices
 
     // ── Construction ────────────────────────────────────────
 
-    internal GlobalCacheIR(GlobalCacheUnit profile, int number, int module, string tooling, string mode)
+    internal GlobalCacheIR(GlobalCacheUnit unit, int module, int port, string label, string mode)
     {
-      Unit = profile;
-      Module = number;
-      Port = module;
-      Number = module;
+      Unit = unit;
+      Module = module;
+      Port = port;
+      Number = port;
       Mode = mode ?? string.Empty;
-      ID = profile.ID + "-IR-" + number.ToString(CultureInfo.InvariantCulture) + ":" + module.ToString(CultureInfo.InvariantCulture);
-      Name = profile.Label + " IR/" + tooling;
-      Address = profile.Address;
-      MAC = profile.MAC;
+      ID = unit.ID + "-IR-" + module.ToString(CultureInfo.InvariantCulture) + ":" + port.ToString(CultureInfo.InvariantCulture);
+      Name = unit.Label + " IR/" + label;
+      Address = unit.Address;
+      MAC = unit.MAC;
       Manufacturer = "Global Cache";
-      Model = profile.Model;
+      Model = unit.Model;
 
       isInitialized = true;
     }

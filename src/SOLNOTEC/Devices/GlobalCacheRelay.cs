@@ -12,18 +12,18 @@ namespace SOLNOTEC.Devices
 
     // ── Construction ────────────────────────────────────────
 
-    internal GlobalCacheRelay(GlobalCacheUnit profile, int number, int module, string tooling)
+    internal GlobalCacheRelay(GlobalCacheUnit unit, int module, int port, string label)
     {
-      Unit = profile;
-      Module = number;
-      Port = module;
-      Number = module;
-      ID = profile.ID + "-RELAY-" + number.ToString(CultureInfo.InvariantCulture) + ":" + module.ToString(CultureInfo.InvariantCulture);
-      Name = profile.Label + " Relay/" + tooling;
-      Address = profile.Address;
-      MAC = profile.MAC;
+      Unit = unit;
+      Module = module;
+      Port = port;
+      Number = port;
+      ID = unit.ID + "-RELAY-" + module.ToString(CultureInfo.InvariantCulture) + ":" + port.ToString(CultureInfo.InvariantCulture);
+      Name = unit.Label + " Relay/" + label;
+      Address = unit.Address;
+      MAC = unit.MAC;
       Manufacturer = "Global Cache";
-      Model = profile.Model;
+      Model = unit.Model;
       hasTransition = false;
       isInitialized = true;
       setState(false);

@@ -13,19 +13,19 @@ namespace SOLNOTEC.Devices
 
     // ── Construction ────────────────────────────────────────
 
-    internal GlobalCacheSensor(GlobalCacheUnit profile, int number, int module, string tooling)
+    internal GlobalCacheSensor(GlobalCacheUnit unit, int module, int port, string label)
     {
-      Unit = profile;
-      Module = number;
-      Port = module;
-      Number = module;
+      Unit = unit;
+      Module = module;
+      Port = port;
+      Number = port;
       isReadOnly = true;
-      ID = profile.ID + "-SENSOR-" + number.ToString(CultureInfo.InvariantCulture) + ":" + module.ToString(CultureInfo.InvariantCulture);
-      Name = profile.Label + " Sensor/" + tooling;
-      Address = profile.Address;
-      MAC = profile.MAC;
+      ID = unit.ID + "-SENSOR-" + module.ToString(CultureInfo.InvariantCulture) + ":" + port.ToString(CultureInfo.InvariantCulture);
+      Name = unit.Label + " Sensor/" + label;
+      Address = unit.Address;
+      MAC = unit.MAC;
       Manufacturer = "Global Cache";
-      Model = profile.Model;
+      Model = unit.Model;
       hasTransition = false;
       isInitialized = true;
       setState(false);

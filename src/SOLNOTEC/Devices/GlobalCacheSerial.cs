@@ -43,19 +43,19 @@ namespace SOLNOTEC.Devices
 
     // ── Construction / configuration ──────────────────────
 
-    internal GlobalCacheSerial(GlobalCacheUnit profile, int number, int module, int port, string tooling)
+    internal GlobalCacheSerial(GlobalCacheUnit unit, int module, int port, int tcpPort, string label)
     {
-      Unit = profile;
-      Module = number;
-      Port = module;
-      TcpPort = port;
-      Number = number;
-      ID = profile.ID + "-SERIAL-" + number.ToString(CultureInfo.InvariantCulture) + ":" + module.ToString(CultureInfo.InvariantCulture);
-      Name = profile.Label + " Serial" + (tooling == string.Empty ? string.Empty : " " + tooling);
-      Address = profile.Address;
-      MAC = profile.MAC;
+      Unit = unit;
+      Module = module;
+      Port = port;
+      TcpPort = tcpPort;
+      Number = module;
+      ID = unit.ID + "-SERIAL-" + module.ToString(CultureInfo.InvariantCulture) + ":" + port.ToString(CultureInfo.InvariantCulture);
+      Name = unit.Label + " Serial" + (label == string.Empty ? string.Empty : " " + label);
+      Address = unit.Address;
+      MAC = unit.MAC;
       Manufacturer = "Global Cache";
-      Model = profile.Model;
+      Model = unit.Model;
 
       isAvailable = false;
       isInitialized = true;
@@ -68,7 +68,7 @@ namespace SOLNOTEC.Devices
         MAC = MAC,
         Manufacturer = Manufacturer,
         Model = Model,
-        Number = number,
+        Number = module,
         isAvailable = false,
         isInitialized = true
       };
@@ -81,10 +81,10 @@ namespace SOLNOTEC.Devices
     {
       onConsole = trace;
       onConsole?.Invoke("GC drv: GlobalCacheSerial.attach → port=" + Module + ":" + Port);
-      var ipc = socket;
-      if (ipc != null)
+      var client = socket;
+      if (client != null)
       {
-        ipc.onConsole = trace;
+        client.onConsole = trace;
       }
     }
 

@@ -14,7 +14,7 @@ namespace SOLNOTEC.Devices
         #region == Lines ==
 
         // Handle one line that the unit sent
-        private void aes(string line)
+        private void handleLine(string line)
         {
             onConsole?.Invoke(@"GlobalCacheUnit.Line " + Address + @": '" + line + @"'");
 
@@ -76,13 +76,13 @@ namespace SOLNOTEC.Devices
 
             for (int port = 1; port <= count; port++)
             {
-                var tooling = module + @":" + port;
+                var label = module + @":" + port;
                 if (type == @"SERIAL")
                 {
                     var serial = findPort<GlobalCacheSerial>(module, port);
                     if (serial == null)
                     {
-                        serial = new GlobalCacheSerial(this, module, port, Port + 1 + Devices.OfType<GlobalCacheSerial>().Count(), tooling);
+                        serial = new GlobalCacheSerial(this, module, port, Port + 1 + Devices.OfType<GlobalCacheSerial>().Count(), label);
                         addDevice(serial);
                         addDevice(serial.Received);
                     }
@@ -91,16 +91,16 @@ namespace SOLNOTEC.Devices
                 else if (findPort<IGlobalCachePort>(module, port) != null)
                     continue;
                 else if (type == @"IR")
-                    addDevice(new GlobalCacheIR(this, module, port, tooling, @"IR"));
+                    addDevice(new GlobalCacheIR(this, module, port, label, @"IR"));
                 else if (type == @"RELAY")
-                    addDevice(new GlobalCacheRelay(this, module, port, tooling));
+                    addDevice(new GlobalCacheRelay(this, module, port, label));
                 else
-                    addDevice(new GlobalCacheSensor(this, module, port, tooling) { hasPolling = true });
+                    addDevice(new GlobalCacheSensor(this, module, port, label) { hasPolling = true });
             }
         }
 
         // Read-only status input
-        private void aem(int module, int port, string type, string name)
+        private void addNamedPort(int module, int port, string type, string name)
         {
             onConsole?.Invoke(@"GlobalCacheUnit.Status " + module + @":" + port + @" " + type + @" " + name);
 
@@ -109,7 +109,7 @@ namespace SOLNOTEC.Devices
         }
 
         // Utility port: a relay or an input
-        private void aem(int module, int port, string type, bool relay)
+        private void addNamedPort(int module, int port, string type, bool relay)
         {
             onConsole?.Invoke(@"GlobalCacheUnit.Utility " + module + @":" + port + @" " + type + @" " + relay);
 

@@ -407,14 +407,14 @@ namespace SOLNOTEC.Devices
         /// <summary>
         ///  Address changed: go offline and reconnect to the new address
         /// </summary>
-        internal void changeAddress(string query)
+        internal void changeAddress(string newAddress)
         {
-            onConsole?.Invoke(@"GlobalCacheUnit.Online " + Address + @"->" + query);
-            if (String.IsNullOrEmpty(query) || query == this.Address)
+            onConsole?.Invoke(@"GlobalCacheUnit.Online " + Address + @"->" + newAddress);
+            if (String.IsNullOrEmpty(newAddress) || newAddress == this.Address)
                 return;
 
             this.setOffline();
-            setAddress(query);
+            setAddress(newAddress);
             connect();
         }
 
@@ -539,11 +539,11 @@ namespace SOLNOTEC.Devices
             {
                 int index;
                 List<string> lines = new List<string>();
-                string text, remainder;
+                string text;
                 lock (locker)
                 {
                     this.received.Append(Encoding.ASCII.GetString(data).Replace(@"\r", String.Empty));
-                    remainder = text = this.received.ToString();
+                    text = this.received.ToString();
 
                     // Find last CR
                     index = text.LastIndexOf('\r');
@@ -558,9 +558,9 @@ namespace SOLNOTEC.Devices
                 // Handle each non-empty line
                 foreach (var line in lines)
                 {
-                    remainder = line.Trim();
-                    if (remainder != String.Empty)
-                        aes(remainder);
+                    var trimmed = line.Trim();
+                    if (trimmed != String.Empty)
+                        handleLine(trimmed);
                 }
             }
             catch(Exception Ex)
@@ -692,15 +692,15 @@ namespace SOLNOTEC.Devices
                 case @"Console":
                 case @"Power":
                 case @"Batt":
-                    aem(module, port, type, name);
+                    addNamedPort(module, port, type, name);
                     return;
 
                 case @"Util-1":
-                    aem(module, port, type, Family == GlobalCacheFamily.globalConnect);
+                    addNamedPort(module, port, type, Family == GlobalCacheFamily.globalConnect);
                     return;
 
                 case @"Util-2":
-                    aem(module, port, type, Family == GlobalCacheFamily.globalConnect || Family == GlobalCacheFamily.gc100);
+                    addNamedPort(module, port, type, Family == GlobalCacheFamily.globalConnect || Family == GlobalCacheFamily.gc100);
                     return;
             }
         }

@@ -141,15 +141,15 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Callback handler for beacon messages.
         /// </summary>
-        /// <param name="arg1">Receive IP endpoint.</param>
+        /// <param name="from">Receive IP endpoint.</param>
         /// <param name="msg">String message received.</param>
-        private void beaconListener(IPEndPoint arg1, string msg)
+        private void beaconListener(IPEndPoint from, string msg)
         {
             try
             {
-                GlobalCacheBeacon beacon = GlobalCacheBeacon.Parse(msg, arg1);
+                GlobalCacheBeacon beacon = GlobalCacheBeacon.Parse(msg, from);
                 if (beacon == null) return;
-                onConsole?.Invoke($"{beacon} from: {arg1?.Address}");
+                onConsole?.Invoke($"{beacon} from: {from?.Address}");
                 createUnit(beacon.Address, SOLNOTECGlobalCache.commandPort, beacon, false);
             }
             catch (Exception ex) { onException?.Invoke("beaconListner", ex); }

@@ -17,32 +17,32 @@ namespace SOLNOTEC.SDK.GlobalCache.Platform
   {
     #region Variables
 
-    private bool subscription = false;
+    private bool linkStarted = false;
 
     private volatile bool _disposing = false;
 
     private readonly object _lock = new object();
 
-    private readonly SOLNOTECGlobalCache list = new SOLNOTECGlobalCache();
+    private readonly SOLNOTECGlobalCache globalCache = new SOLNOTECGlobalCache();
 
-    private readonly Dictionary<string, CPLLCSDKPairedEventList> lists = new Dictionary<string, CPLLCSDKPairedEventList>();
+    private readonly Dictionary<string, CPLLCSDKPairedEventList> eventLists = new Dictionary<string, CPLLCSDKPairedEventList>();
 
     #endregion
 
     #region Constructors
 
-    static readonly string[] addChoices = new string[] { "Relay / Light", "Sensor / Contact", "Momentary" };
+    static readonly string[] irChoices = new string[] { "Relay / Light", "Sensor / Contact", "Momentary" };
 
-    static readonly string[] sendChoices = new string[] { "Relay / Light", "Sensor / Contact", "Momentary" };
+    static readonly string[] serialChoices = new string[] { "Relay / Light", "Sensor / Contact", "Momentary" };
 
-    static SOLNOTECBaseDevice bd = new SOLNOTECBaseDevice()
+    static SOLNOTECBaseDevice platformDevice = new SOLNOTECBaseDevice()
     {
       Name = "GlobalCache=PLATFORM",
       URL = "http://ir.globalcache.com/DB/ddl/global%20caché/"
     };
 
     public Platform(DriverControllerCreationArgs args, DriverImplementationResources resources)
-    : base(args, resources, bd, "GlobalCache=PLATFORM", "http://ir.globalcache.com/DB/ddl/global%20caché/")
+    : base(args, resources, platformDevice, "GlobalCache=PLATFORM", "http://ir.globalcache.com/DB/ddl/global%20caché/")
     {
       try
       {
@@ -66,7 +66,7 @@ namespace SOLNOTEC.SDK.GlobalCache.Platform
 
       _disposing = true;
 
-      list.Dispose();
+      globalCache.Dispose();
 
       base.Dispose();
     }
@@ -77,7 +77,7 @@ namespace SOLNOTEC.SDK.GlobalCache.Platform
 
       base.handleDebug();
 
-      list.setConsole(onConsole);
+      globalCache.setConsole(onConsole);
     }
 
     #endregion
@@ -88,7 +88,7 @@ namespace SOLNOTEC.SDK.GlobalCache.Platform
     {
       onConsole?.Invoke("GlobalCache.handleConfigure");
 
-      cio = new CPLLCIO(prev, eProp);
+      cio = new CPLLCIO(prev, defaults);
 
       if (isTesting)
       {
@@ -97,7 +97,7 @@ namespace SOLNOTEC.SDK.GlobalCache.Platform
       cio.onException = onException;
 
       cio.addStep("Configuration");
-      cio.addLM(bd.URL);
+      cio.addManual(platformDevice.URL);
       cio.addString(propIPTBL, "IPTBL", "192.168.1.100:4998,192.168.2.100:4998:1,frontaudio:192.168.1.61:1,leftbalcony:192.168.2.39:2...", string.Empty, false, false);
       cio.addAsLights();
       CPLLCIO.fillIn(cio.Args.Definition.Items);
@@ -111,13 +111,13 @@ namespace SOLNOTEC.SDK.GlobalCache.Platform
     {
       onConsole?.Invoke("GlobalCache.handlePlatform");
 
-      list.onException = onException;
-      list.onError = onError;
-      list.onAdd = executeList;
-      list.onUpdate = updateList;
-      list.onEnd = endList;
-      list.onSerialReceived = isSerialReceived;
-      list.setConsole(onConsole);
+      globalCache.onException = onException;
+      globalCache.onError = onError;
+      globalCache.onAdd = addDevice;
+      globalCache.onUpdate = updateDevice;
+      globalCache.onEnd = endList;
+      globalCache.onSerialReceived = serialReceived;
+      globalCache.setConsole(onConsole);
     }
 
     protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
@@ -134,11 +134,11 @@ namespace SOLNOTEC.SDK.GlobalCache.Platform
 
         if ((action == DataDrivenConfigurationController.ApplyConfigurationAction.Add ||
             (action == DataDrivenConfigurationController.ApplyConfigurationAction.Update &&
-            stepId == "Configuration")) && iL.Count == 0)
+            stepId == "Configuration")) && errors.Count == 0)
         {
-          if (!subscription || isPropChanged())
+          if (!linkStarted || isPropChanged())
           {
-            subscription = true;
+            linkStarted = true;
 
             linkDone();
 
@@ -172,9 +172,9 @@ namespace SOLNOTEC.SDK.GlobalCache.Platform
 
         string config = cio.getString(propIPTBL) ?? string.Empty;
 
-        string[] cfgs = config.Split(new char[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        string[] addresses = config.Split(new char[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
-        bool linked = list.Link(cfgs);
+        bool linked = globalCache.Link(addresses);
 
         if (_disposing == true)
         {
@@ -186,7 +186,7 @@ namespace SOLNOTEC.SDK.GlobalCache.Platform
         }
         else
         {
-          linkAgain(new Action(linkPlatform));
+          linkAgain(linkPlatform);
         }
       }
       catch (Exception e)
@@ -195,7 +195,7 @@ namespace SOLNOTEC.SDK.GlobalCache.Platform
       }
     }
 
-    private void executeList(SOLNOTECBaseDevice device)
+    private void addDevice(SOLNOTECBaseDevice device)
     {
       onConsole?.Invoke($"GlobalCache.executeList: {device.ID} => {device.Name}");
       try
@@ -208,20 +208,20 @@ namespace SOLNOTEC.SDK.GlobalCache.Platform
             return;
           }
 
-          IPlatformExtension _device = null;
+          IPlatformExtension extension = null;
 
           if (device is GlobalCacheRelay)
           {
-            _device = new CPLLCSDKPairedSwitch(this, (GlobalCacheRelay)device, isTesting, null, null, null);
+            extension = new CPLLCSDKPairedSwitch(this, (GlobalCacheRelay)device, isTesting, null, null, null);
           }
           else if (device is GlobalCacheSensor)
           {
-            _device = new CPLLCSDKPairedBinarySensor(this, (GlobalCacheSensor)device, isTesting, "Sensor / Contact", "Momentary");
+            extension = new CPLLCSDKPairedBinarySensor(this, (GlobalCacheSensor)device, isTesting, "Sensor / Contact", "Momentary");
           }
           else
           if (device is GlobalCacheSerial)
           {
-            _device = new CPLLCSDKPairedButtonList(this, (GlobalCacheSerial)device, "Send Binary", sendChoices, "Buffer / String to Send", 10, isTesting)
+            extension = new CPLLCSDKPairedButtonList(this, (GlobalCacheSerial)device, "Send Binary", serialChoices, "Buffer / String to Send", 10, isTesting)
             {
               Settings = { useSaveState = false, uiTitle = "CONTROLLER" }
             };
@@ -229,7 +229,7 @@ namespace SOLNOTEC.SDK.GlobalCache.Platform
           else
           if (device is GlobalCacheIR)
           {
-            _device = new CPLLCSDKPairedButtonList(this, (GlobalCacheIR)device, "Send IR", addChoices, "IDX Address:Idx CommIdx - SENDIR,IDX:Idx,Count", 20, isTesting)
+            extension = new CPLLCSDKPairedButtonList(this, (GlobalCacheIR)device, "Send IR", irChoices, "IDX Address:Idx CommIdx - SENDIR,IDX:Idx,Count", 20, isTesting)
             {
               Settings = { useSaveState = false, uiTitle = "REMOTE" }
             };
@@ -237,19 +237,19 @@ namespace SOLNOTEC.SDK.GlobalCache.Platform
           else
           if (device.ID.EndsWith("-RX"))
           {
-            CPLLCSDKPairedEventList sl = new CPLLCSDKPairedEventList(this, device, null, null, 20, isTesting);
-            sl.Settings.uiTitle = "EVENTS";
+            CPLLCSDKPairedEventList eventList = new CPLLCSDKPairedEventList(this, device, null, null, 20, isTesting);
+            eventList.Settings.uiTitle = "EVENTS";
 
-            lock (lists)
+            lock (eventLists)
             {
-              lists[device.ID] = sl;
+              eventLists[device.ID] = eventList;
             }
-            _device = sl;
+            extension = eventList;
           }
 
-          if (_device != null)
+          if (extension != null)
           {
-            establishPairedDevice(_device, device, _device.UxCategory);
+            establishPairedDevice(extension, device, extension.UxCategory);
           }
         }
       }
@@ -288,16 +288,16 @@ namespace SOLNOTEC.SDK.GlobalCache.Platform
       {
         base.onPairedAgain(old, fresh, device);
 
-        CPLLCSDKPairedEventList sl = fresh as CPLLCSDKPairedEventList;
-        if (sl == null ||
+        CPLLCSDKPairedEventList eventList = fresh as CPLLCSDKPairedEventList;
+        if (eventList == null ||
             device == null)
         {
           return;
         }
 
-        lock (lists)
+        lock (eventLists)
         {
-          lists[device.ID] = sl;
+          eventLists[device.ID] = eventList;
         }
       }
       catch (Exception e)
@@ -306,7 +306,7 @@ namespace SOLNOTEC.SDK.GlobalCache.Platform
       }
     }
 
-    private void updateList(SOLNOTECBaseDevice device)
+    private void updateDevice(SOLNOTECBaseDevice device)
     {
       onConsole?.Invoke($"GlobalCache.updateList: {device.ID}");
 
@@ -320,23 +320,23 @@ namespace SOLNOTEC.SDK.GlobalCache.Platform
       }
     }
 
-    private void isSerialReceived(GlobalCacheSerial device, string data)
+    private void serialReceived(GlobalCacheSerial device, string data)
     {
       onConsole?.Invoke($"GlobalCache[{device.ID}].serialReceived : {data?.Length}");
 
       try
       {
-        CPLLCSDKPairedEventList sl;
-        lock (lists)
+        CPLLCSDKPairedEventList eventList;
+        lock (eventLists)
         {
-          lists.TryGetValue(device.Received.ID, out sl);
+          eventLists.TryGetValue(device.Received.ID, out eventList);
         }
-        if (sl == null)
+        if (eventList == null)
         {
           return;
         }
         
-        int matched = sl.match(data);
+        int matched = eventList.match(data);
 
         onConsole?.Invoke($"GlobalCache[{device.ID}].serialReceived : Matched[{matched}]");
       }

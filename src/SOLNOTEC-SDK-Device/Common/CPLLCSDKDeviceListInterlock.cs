@@ -10,14 +10,14 @@ namespace SOLNOTEC.SDK.Device
 		}
 		protected override CPLLCSDKExtensionUIButtonList newList(string item, int number)
 		{
-			onConsole?.Invoke($"{model.Name}:newList {item} {number}");
-			return new CPLLCSDKExtensionUIListInterlock(root, coverData.coverType, 100, item, number);
+			onConsole?.Invoke($"{device.Name}:newList {item} {number}");
+			return new CPLLCSDKExtensionUIListInterlock(root, settings.coverType, 100, item, number);
 		}
 
 		public string Current => ((_list as CPLLCSDKExtensionUIListInterlock)?.Current)??string.Empty;
 		public void setMode(string mode)
 		{
-			onConsole?.Invoke($"{model.Name}:{nameof(CPLLCSDKDeviceListInterlock)}:setMode {mode}");
+			onConsole?.Invoke($"{device.Name}:{nameof(CPLLCSDKDeviceListInterlock)}:setMode {mode}");
 			(_list as CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
 		}
 	}

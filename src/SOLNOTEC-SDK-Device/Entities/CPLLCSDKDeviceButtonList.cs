@@ -21,9 +21,7 @@ namespace SOLNOTEC.SDK.Device
 
     protected readonly CPLLCSDKExtensionUIButtonList _list;
 
-    protected SOLNOTECBaseDevice model => device;
-
-    protected readonly CPLLCSDKSettings coverData;
+    protected readonly CPLLCSDKSettings settings;
 
     private readonly string title;
 
@@ -37,7 +35,7 @@ namespace SOLNOTEC.SDK.Device
     /// <param name="choices">What each button's choice can be; no choice without them</param>
     public CPLLCSDKDeviceButtonList(ICPLLCOwner owner, SOLNOTECBaseDevice device, string item, int number = 10, string title = null, string[] choices = null) : base(owner, device)
     {
-      coverData = owner.Settings;
+      settings = owner.Settings;
       this.title = title;
       this.choices = choices;
       _list = newList(item, number);
@@ -49,7 +47,7 @@ namespace SOLNOTEC.SDK.Device
 
     protected virtual CPLLCSDKExtensionUIButtonList newList(string item, int number)
     {
-      return new CPLLCSDKExtensionUIButtonList(root, coverData.coverType, 0, item, number);
+      return new CPLLCSDKExtensionUIButtonList(root, settings.coverType, 0, item, number);
     }
 
     /// <summary>
@@ -62,7 +60,7 @@ namespace SOLNOTEC.SDK.Device
 
     public void press(int index)
     {
-      onConsole?.Invoke($"{model.Name}:press {index}");
+      onConsole?.Invoke($"{device.Name}:press {index}");
 
       onButtonPressed?.Invoke(index);
     }

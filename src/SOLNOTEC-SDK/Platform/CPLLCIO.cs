@@ -33,7 +33,7 @@ namespace SOLNOTEC.SDK.Platform
 
     private readonly Dictionary<string, CPLLCIOValue> prev;
 
-    private readonly Dictionary<string, string> eProp;
+    private readonly Dictionary<string, string> defaults;
 
     private string step = string.Empty;
 
@@ -41,10 +41,10 @@ namespace SOLNOTEC.SDK.Platform
 
     #region Constructors
 
-    public CPLLCIO(Dictionary<string, CPLLCIOValue> prev, Dictionary<string, string> eProp)
+    public CPLLCIO(Dictionary<string, CPLLCIOValue> prev, Dictionary<string, string> defaults)
     {
       this.prev = prev;
-      this.eProp = eProp;
+      this.defaults = defaults;
     }
 
     #endregion
@@ -73,7 +73,7 @@ namespace SOLNOTEC.SDK.Platform
     /// <summary>
     /// Read-only link to the manual
     /// </summary>
-    public void addLM(string url)
+    public void addManual(string url)
     {
       addString("manual", "Manual", "Where the manual is", url, false, true);
     }
@@ -82,7 +82,7 @@ namespace SOLNOTEC.SDK.Platform
     {
       onConsole?.Invoke($"CPLLCIO.addString : {key}");
 
-      eProp[key] = value;
+      defaults[key] = value;
       Args.Definition.Items.Add(new ConfigurationItem { Id = key, Label = label, Hint = hint, Default = value, Step = step, Required = required, ReadOnly = readOnly });
     }
 
@@ -93,7 +93,7 @@ namespace SOLNOTEC.SDK.Platform
     {
       onConsole?.Invoke("CPLLCIO.addAsLights");
 
-      eProp[propAsLights] = bool.FalseString;
+      defaults[propAsLights] = bool.FalseString;
       Args.Definition.Items.Add(new ConfigurationItem { Id = propAsLights, Label = "Relays as lights", Hint = "Pair relays as lights", Default = bool.FalseString, Choices = new[] { bool.FalseString, bool.TrueString }, Step = step });
     }
 
@@ -126,7 +126,7 @@ namespace SOLNOTEC.SDK.Platform
           return value.Value;
         }
       }
-      return eProp.TryGetValue(key, out string text) ? text : null;
+      return defaults.TryGetValue(key, out string text) ? text : null;
     }
 
     #endregion

@@ -119,7 +119,7 @@ namespace SOLNOTEC.SDK.Platform
 
       base.ApplyConfigurationItems(action, stepId, values);
 
-      if (eDict.Count == 0)
+      if (errors.Count == 0)
       {
         Entity.RetrieveAttributes();
         // create actions

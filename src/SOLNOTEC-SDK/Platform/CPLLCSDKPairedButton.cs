@@ -23,7 +23,7 @@ namespace SOLNOTEC.SDK.Platform
 
     #region Constructors
 
-    public CPLLCSDKPairedButton(CPLLCSDKPlatform owner, SOLNOTEC.BaseClass.SOLNOTECButtonDevice device, bool testing=false) : base(owner, device.ID)
+    public CPLLCSDKPairedButton(CPLLCSDKPlatform owner, SOLNOTECButtonDevice device, bool testing=false) : base(owner, device.ID)
     {
       base.Device = device;
       Device = device;
@@ -131,7 +131,7 @@ namespace SOLNOTEC.SDK.Platform
 
       base.ApplyConfigurationItems(action, stepId, values);
 
-      if (eDict.Count == 0)
+      if (errors.Count == 0)
       {
         Entity.RetrieveAttributes();
         // create actions

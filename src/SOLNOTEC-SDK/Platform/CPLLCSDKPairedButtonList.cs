@@ -21,7 +21,7 @@ namespace SOLNOTEC.SDK.Platform
 
     #region Constructors
 
-    public CPLLCSDKPairedButtonList(CPLLCSDKPlatform owner, SOLNOTECListButtonsDevice device, bool testing = false) : this(owner, device, "Sensor", (string[])null, (string)null, 10, testing)
+    public CPLLCSDKPairedButtonList(CPLLCSDKPlatform owner, SOLNOTECListButtonsDevice device, bool testing = false) : this(owner, device, "Sensor", null, null, 10, testing)
     {
     }
 
@@ -65,16 +65,16 @@ namespace SOLNOTEC.SDK.Platform
 
       Entity.onConsole = toConsole;
       Entity.onException = onException;
-      Entity.onButtonPressed = isPressed;
+      Entity.onButtonPressed = buttonPressed;
 
       Entity.Link();
     }
 
-    void isPressed(int addr)
+    void buttonPressed(int index)
     {
-      onConsole?.Invoke($"{ToString()}.Triggered : {Device.Name}, {addr}");
+      onConsole?.Invoke($"{ToString()}.Triggered : {Device.Name}, {index}");
 
-      Device.setPress(addr, Entity.getValues(addr));
+      Device.setPress(index, Entity.getValues(index));
     }
 
     /// <summary>
@@ -99,7 +99,7 @@ namespace SOLNOTEC.SDK.Platform
 
       base.ApplyConfigurationItems(action, stepId, values);
 
-      if (eDict.Count == 0)
+      if (errors.Count == 0)
       {
         Entity.RetrieveAttributes();
         // create actions

@@ -106,7 +106,7 @@ namespace SOLNOTEC.SDK.Platform
 
       base.ApplyConfigurationItems(action, stepId, values);
 
-      if (eDict.Count == 0)
+      if (errors.Count == 0)
       {
         _entity.RetrieveAttributes();
         // each event with a text

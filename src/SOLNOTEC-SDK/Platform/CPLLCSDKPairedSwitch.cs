@@ -96,7 +96,7 @@ namespace SOLNOTEC.SDK.Platform
 
       base.ApplyConfigurationItems(action, stepId, values);
 
-      if (eDict.Count == 0)
+      if (errors.Count == 0)
       {
         _entity.RetrieveAttributes();
         _entity.establishActions();

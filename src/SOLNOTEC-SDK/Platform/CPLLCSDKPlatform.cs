@@ -39,12 +39,12 @@ namespace SOLNOTEC.SDK.Platform
     /// <summary>
     /// Configuration items of the platform, with their defaults
     /// </summary>
-    protected readonly Dictionary<string, string> eProp = new Dictionary<string, string>();
+    protected readonly Dictionary<string, string> defaults = new Dictionary<string, string>();
 
     /// <summary>
     /// Items refused by the last apply
     /// </summary>
-    protected readonly Dictionary<string, string> iL = new Dictionary<string, string>();
+    protected readonly Dictionary<string, string> errors = new Dictionary<string, string>();
 
     private readonly Dictionary<string, IPlatformExtension> paired = new Dictionary<string, IPlatformExtension>();
 
@@ -132,16 +132,16 @@ namespace SOLNOTEC.SDK.Platform
 
       lock (prev)
       {
-        iL.Clear();
+        errors.Clear();
         foreach (var value in prev.Values)
         {
           value.Changed = false;
         }
         foreach (var value in values ?? new Dictionary<string, DriverEntityValue?>())
         {
-          if (!eProp.ContainsKey(value.Key))
+          if (!defaults.ContainsKey(value.Key))
           {
-            iL[value.Key] = "unknown item";
+            errors[value.Key] = "unknown item";
             continue;
           }
           string text = value.Value?.ToString() ?? string.Empty;
@@ -154,7 +154,7 @@ namespace SOLNOTEC.SDK.Platform
 
     protected ConfigurationItemErrors handleApplyConfigurationItemsReturn()
     {
-      return iL.Count == 0 ? null : new ConfigurationItemErrors(new Dictionary<string, string>(iL));
+      return errors.Count == 0 ? null : new ConfigurationItemErrors(new Dictionary<string, string>(errors));
     }
 
     #endregion

@@ -32,7 +32,7 @@ namespace SOLNOTEC.SDK.Platform
     /// <summary>
     /// Items refused by the last apply
     /// </summary>
-    protected readonly Dictionary<string, string> eDict = new Dictionary<string, string>();
+    protected readonly Dictionary<string, string> errors = new Dictionary<string, string>();
 
     private readonly Dictionary<string, string> values = new Dictionary<string, string>();
 
@@ -115,12 +115,12 @@ namespace SOLNOTEC.SDK.Platform
       var items = ConfigurationController?.Args.Definition.Items;
       lock (this.values)
       {
-        eDict.Clear();
+        errors.Clear();
         foreach (var value in values ?? new Dictionary<string, DriverEntityValue?>())
         {
           if (items == null || !items.Any(item => item.Id == value.Key))
           {
-            eDict[value.Key] = "unknown item";
+            errors[value.Key] = "unknown item";
           }
           else
           {
@@ -133,7 +133,7 @@ namespace SOLNOTEC.SDK.Platform
 
     protected ConfigurationItemErrors handleApplyConfigurationItemsReturn()
     {
-      return eDict.Count == 0 ? null : new ConfigurationItemErrors(new Dictionary<string, string>(eDict));
+      return errors.Count == 0 ? null : new ConfigurationItemErrors(new Dictionary<string, string>(errors));
     }
 
     public string getValue(string key)

@@ -33,20 +33,20 @@ namespace SOLNOTEC.License
             this.assembly = assembly;
             this.module = module;
             this.atStart = atStart;
-            this.otr_State(atStart);
+            this.setState(atStart);
             if (isOn)
                 onLogging();
         }
 
         // Properties
         public SOLNOTECLogger Logger { get { return logger; } }
-        private void otr_Logger(SOLNOTECLogger v) { logger = v; }
+        private void setLogger(SOLNOTECLogger v) { logger = v; }
 
         public bool isOn { get { return this.state; } }
-        private void otr_State(bool v) { this.state = v; }
+        private void setState(bool v) { this.state = v; }
 
         public string driverVersion { get { return this.driver; } }
-        private void otr_driverVersion(string v) { driver = v; }
+        private void setDriverVersion(string v) { driver = v; }
 
         /// <summary>
         ///  Release resources
@@ -66,9 +66,9 @@ namespace SOLNOTEC.License
         {
             // Assembly will never change once loaded, so extract driver and license names
             var filePrefix = this.assembly.GetName().Name;
-            otr_driverVersion(SOLNOTECLicenseFiles.driverVersion(this.assembly));
+            setDriverVersion(SOLNOTECLicenseFiles.driverVersion(this.assembly));
             if (this.driverVersion == string.Empty)
-                otr_driverVersion(@"0.0.0");
+                setDriverVersion(@"0.0.0");
 
             this.onConsole?.Invoke(@"SOLNOTECDebugSwitch.Start license=" + filePrefix);
 
@@ -81,7 +81,7 @@ namespace SOLNOTEC.License
 
             foreach (var b in new SOLNOTECFileFlag[] { this.file, this.sys })
             {
-                b.onException = Exception;
+                b.onException = bubbleException;
                 b.onChanged = fileChanged;
                 b.Start();
             }
@@ -112,7 +112,7 @@ namespace SOLNOTEC.License
 
             CrestronConsole.PrintLine(this.module + @" " + this.driverVersion + @" app " + (state ? "progdebug on" : "progdebug off"));
 
-            otr_State(state);
+            setState(state);
 
             // Start logging when switched on, stop it when switched off
             if (state)
@@ -134,7 +134,7 @@ namespace SOLNOTEC.License
         }
 
         // Bubble
-        private void Exception(string text, Exception Ex)
+        private void bubbleException(string text, Exception Ex)
         {
             onException?.Invoke(text, Ex);
         }

@@ -15,10 +15,10 @@ namespace SOLNOTEC.License
 
         private static readonly object          locker = new object();
         private static string                   text = string.Empty;
-        private static int                      clampMajor;          // Major version as looked up
-        private static int                      clampMinor;          // Minor version as looked up
-        private static int                      clampCount;          // Number of lookups tried
-        private static int                      lastCount;           // The time of the last lookup
+        private static int                      osMajor;             // Major version as looked up
+        private static int                      osMinor;             // Minor version as looked up
+        private static int                      lookups;             // Number of lookups tried
+        private static int                      lastLookup;          // The time of the last lookup
 
         /// <summary>
         ///  Returns the whole version
@@ -29,7 +29,7 @@ namespace SOLNOTEC.License
 
             lock (locker)
             {
-                clamp();
+                lookup();
 
                 return text;
             }
@@ -44,31 +44,31 @@ namespace SOLNOTEC.License
             lock (locker)
             {
                 // Update as found
-                clamp();
+                lookup();
 
                 // Not known
                 if (text == string.Empty)
                     return unknown;
 
                 // Compare
-                return clampMajor > major || (clampMajor == major && clampMinor >= minor);
+                return osMajor > major || (osMajor == major && osMinor >= minor);
             }
         }
 
         // Parses the OS version out of the control system
-        private static void clamp()
+        private static void lookup()
         {
             if (text != string.Empty)
                 return;
 
             // After 3 tries, try at most once a minute
-            if (clampCount >= 3 && Environment.TickCount - lastCount < 60 * 1000)
+            if (lookups >= 3 && Environment.TickCount - lastLookup < 60 * 1000)
                  return;
 
-            clampCount++;
-            lastCount = Environment.TickCount;
+            lookups++;
+            lastLookup = Environment.TickCount;
 
-            onConsole?.Invoke(string.Format(@"SOLNOTECHomeVersion.clamp ({0} pending)", clampCount));
+            onConsole?.Invoke(string.Format(@"SOLNOTECHomeVersion.clamp ({0} pending)", lookups));
 
             try
             {
@@ -82,8 +82,8 @@ namespace SOLNOTEC.License
                 if (false == match.Success)
                     return;
 
-                clampMajor = Int32.Parse(match.Groups[2].Value);
-                clampMinor = Int32.Parse(match.Groups[3].Value);
+                osMajor = Int32.Parse(match.Groups[2].Value);
+                osMinor = Int32.Parse(match.Groups[3].Value);
 
                 text = match.Groups[1].Value;
             }

@@ -42,7 +42,7 @@ namespace SOLNOTEC.SDK.GlobalCache.Platform
     };
 
     public Platform(DriverControllerCreationArgs args, DriverImplementationResources resources)
-    : base(args, resources, platformDevice, "GlobalCache=PLATFORM", "http://ir.globalcache.com/DB/ddl/global%20caché/")
+    : base(args, resources, platformDevice, platformDevice.Name, platformDevice.URL)
     {
       try
       {

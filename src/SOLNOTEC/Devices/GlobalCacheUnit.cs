@@ -24,7 +24,7 @@ namespace SOLNOTEC.Devices
         internal Action<string>                             onError;                                                    // Used by Error 
         private string                                      id =                    string.Empty;                       // ID
         private string                                      address =               string.Empty;                       // Address
-        private              int                            port =                  4998;                               // Port
+        private              int                            port =                  SOLNOTECGlobalCache.commandPort;    // Port
         private              string                         mac =                   string.Empty;                       // MAC address string
         private              string                         model =                 string.Empty;                       // Model
         private              string                         firmwareVersion =       string.Empty;                       // FirmwareVersion string
@@ -62,7 +62,7 @@ namespace SOLNOTEC.Devices
             }
             polling.onTimedout = onPoll;
             polling.onException = bubbleException;
-            var label = Regex.Replace(Address + (port == 4998 ? String.Empty : $":{port}"), @"[^\.0-9a-zA-Z]", "-");
+            var label = Regex.Replace(Address + (port == SOLNOTECGlobalCache.commandPort ? String.Empty : $":{port}"), @"[^\.0-9a-zA-Z]", "-");
             setID(configured || MAC == string.Empty ? "ID=" + label : "ID=" + MAC);
         }
 

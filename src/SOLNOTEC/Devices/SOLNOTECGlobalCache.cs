@@ -25,7 +25,6 @@ namespace SOLNOTEC.Devices
         private bool beacon = true;
         /// <summary>
         /// Usedb discover global cache units if true(default). If false only static should be discovered statically.
-        /// PUBLIC !
         /// </summary>
         public bool useDiscovery { get => beacon; set => beacon = value; }
 
@@ -77,7 +76,6 @@ namespace SOLNOTEC.Devices
 
         /// <summary>
         /// Link up to Global Cache units for a given set of static IP addresses and start up beacon listening.
-        /// PUBLIC !
         /// </summary>
         /// <param name="addresses">IP addresses (unit or can be Host name or broadcast IP address).</param>
         /// <returns></returns>

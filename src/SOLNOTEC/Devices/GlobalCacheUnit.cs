@@ -46,7 +46,7 @@ namespace SOLNOTEC.Devices
         private readonly Dictionary<int, Boolean>           fourWire =              new Dictionary<int, bool>();
 
         /// <summary>
-        ///  Create new object (called from GlobalCacheBeacon.getUnit)
+        ///  Create new object (called from SOLNOTECGlobalCache.createUnit)
         /// </summary>
         internal GlobalCacheUnit(String address, int port, GlobalCacheBeacon beacon, bool configured)
         {
